@@ -9,7 +9,6 @@ using Belikov.GenuineChannels.Receivers;
 using Belikov.GenuineChannels.DotNetRemotingLayer;
 using Belikov.GenuineChannels.BroadcastEngine;
 using System.Runtime.Remoting.Messaging;
-using Belikov.GenuineChannels.GenuineHttp;
 using EVVETIA.GEN.Tools;
 
 namespace EVVETIA.GEN.GCPublisherSubscriberManager

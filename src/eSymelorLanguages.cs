@@ -1,0 +1,6 @@
+namespace EVVETIA.GEN.Tools
+{
+    public enum eSymelorLanguages
+    {
+    }
+}

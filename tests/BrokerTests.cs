@@ -1,0 +1,124 @@
+using System;
+using System.Collections;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Sockets;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Serialization.Formatters;
+using System.Threading;
+using Belikov.GenuineChannels.GenuineTcp;
+using EVVETIA.GEN.Tools;
+using Xunit;
+
+namespace EVVETIA.GEN.GCPublisherSubscriberManager.Tests
+{
+    public class Receiver : MarshalByRefObject, IMessageReceiver
+    {
+        public readonly BlockingCollection<object> Events = new BlockingCollection<object>();
+        public bool Fails;
+
+        public eSymelorLanguages GetClientLanguageId()
+        {
+            return default(eSymelorLanguages);
+        }
+
+        public bool FireEventToClient(object obj)
+        {
+            Events.Add(obj);
+            if (Fails)
+            {
+                throw new InvalidOperationException("receiver fails");
+            }
+            return true;
+        }
+    }
+
+    // The broker started as users start it, and one subscriber channel in this process, for the whole run.
+    public class BrokerFixture : IDisposable
+    {
+        public readonly Process Broker;
+        public readonly IChatServer Server;
+        public readonly Receiver Published = new Receiver();
+        public string Errors = "";
+
+        public BrokerFixture()
+        {
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ATLASGCEMSBROKER.exe");
+            Broker = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            });
+            Broker.ErrorDataReceived += (sender, e) => Errors += e.Data + "\n";
+            Broker.BeginErrorReadLine();
+
+            ChannelServices.RegisterChannel(new GenuineTcpChannel(new Hashtable { { "port", 0 }, { "machineName", "localhost" } }, null,
+                new BinaryServerFormatterSinkProvider { TypeFilterLevel = TypeFilterLevel.Full }), false);
+            RemotingServices.Marshal(Published, "MessageReceiver.rem");
+            Server = (IChatServer)Activator.GetObject(typeof(IChatServer), "tcp://localhost:8737/ChatServer.rem");
+
+            for (int tries = 0; ; tries++)
+            {
+                try
+                {
+                    new TcpClient("localhost", 8737).Close();
+                    break;
+                }
+                catch (SocketException) when (tries < 100)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            Broker.StandardInput.WriteLine();
+            bool exited = Broker.WaitForExit(10000);
+            if (!exited)
+            {
+                Broker.Kill();
+            }
+            Assert.True(exited, "the broker did not stop on Enter");
+
+        }
+    }
+
+    [CollectionDefinition("Broker")]
+    public class BrokerCollection : ICollectionFixture<BrokerFixture>
+    {
+    }
+
+    [Collection("Broker")]
+    public class BrokerTests
+    {
+        private BrokerFixture m_Broker;
+
+        public BrokerTests(BrokerFixture broker)
+        {
+            m_Broker = broker;
+        }
+
+        private IChatRoom EnterAsAlphaAndBeta(Receiver alpha, Receiver beta)
+        {
+            m_Broker.Server.EnterChatRoom(alpha, "alpha");
+            return m_Broker.Server.EnterChatRoom(beta, "beta");
+        }
+
+        [Fact]
+        public void EventIdReachesEverySubscriber()
+        {
+            Receiver alpha = new Receiver(), beta = new Receiver();
+            IChatRoom room = EnterAsAlphaAndBeta(alpha, beta);
+
+            room.SendEventToClient(5);
+
+            Assert.Equal(new object[] { 5 }, alpha.Events.ToArray());
+            Assert.Equal(new object[] { 5 }, beta.Events.ToArray());
+        }
+    }
+}
