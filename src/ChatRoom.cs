@@ -53,6 +53,7 @@ namespace EVVETIA.GEN.GCPublisherSubscriberManager
 
         public void AttachClient(IMessageReceiver iMessageReceiverx, string nickname)
         {
+            GenuineUtility.CurrentSession["Nickname"] = nickname;
             string iMessageReceiverAddr = GenuineUtility.FetchCurrentRemoteUri() + "/MessageReceiver.rem";
 
             IMessageReceiver iMessageReceiver =
@@ -119,7 +120,7 @@ namespace EVVETIA.GEN.GCPublisherSubscriberManager
         public void SendMessage(string message)
         {
             string nickname = GenuineUtility.CurrentSession["Nickname"] as string;
-
+            ((IMessageReceiver)_dispatcher.TransparentProxy).FireEventToClient(nickname + ": " + message);
         }
 
         public void BroadcastCallFinishedHandler(Dispatcher dispatcher, IMessage message, ResultCollector resultCollector)

@@ -103,6 +103,12 @@ namespace EVVETIA.GEN.GCPublisherSubscriberManager.Tests
             m_Broker = broker;
         }
 
+        private static object Next(Receiver receiver)
+        {
+            object e;
+            return receiver.Events.TryTake(out e, 3000) ? e : null;
+        }
+
         private IChatRoom EnterAsAlphaAndBeta(Receiver alpha, Receiver beta)
         {
             m_Broker.Server.EnterChatRoom(alpha, "alpha");
@@ -119,6 +125,19 @@ namespace EVVETIA.GEN.GCPublisherSubscriberManager.Tests
 
             Assert.Equal(new object[] { 5 }, alpha.Events.ToArray());
             Assert.Equal(new object[] { 5 }, beta.Events.ToArray());
+        }
+
+        [Fact]
+        public void SendMessageReachesSubscribersAsNicknameAndText()
+        {
+            IChatRoom room = m_Broker.Server.EnterChatRoom(m_Broker.Published, "alpha");
+
+            room.SendMessage("hello");
+            Assert.Equal("alpha: hello", Next(m_Broker.Published));
+
+            m_Broker.Server.ExitChatRoom(m_Broker.Published, "alpha");
+            room.SendMessage("again");
+            Assert.Null(Next(m_Broker.Published));
         }
     }
 }
