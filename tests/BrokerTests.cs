@@ -139,5 +139,74 @@ namespace EVVETIA.GEN.GCPublisherSubscriberManager.Tests
             room.SendMessage("again");
             Assert.Null(Next(m_Broker.Published));
         }
+
+        [Fact]
+        public void ExitedSubscriberGetsNothingMore()
+        {
+            Receiver alpha = new Receiver(), beta = new Receiver();
+            IChatRoom room = EnterAsAlphaAndBeta(alpha, beta);
+
+            m_Broker.Server.ExitChatRoom(beta, "beta");
+            room.SendEventToClient(5);
+
+            Assert.Equal(new object[] { 5 }, alpha.Events.ToArray());
+            Assert.Empty(beta.Events);
+        }
+
+        [Fact]
+        public void EventIdReachesOnlyTheNamedSubscriberWhateverTheCase()
+        {
+            Receiver alpha = new Receiver(), beta = new Receiver();
+            IChatRoom room = EnterAsAlphaAndBeta(alpha, beta);
+
+            room.SendEventToClient(7, "ALPHA");
+
+            Assert.Equal(new object[] { 7 }, alpha.Events.ToArray());
+            Assert.Empty(beta.Events);
+        }
+
+        [Fact]
+        public void ObjectReachesEverySubscriber()
+        {
+            Receiver alpha = new Receiver(), beta = new Receiver();
+            IChatRoom room = EnterAsAlphaAndBeta(alpha, beta);
+
+            room.SendEventToClient("report");
+
+            Assert.Equal(new object[] { "report" }, alpha.Events.ToArray());
+            Assert.Equal(new object[] { "report" }, beta.Events.ToArray());
+        }
+
+        [Fact]
+        public void EnteringAgainReplacesTheReceiver()
+        {
+            Receiver old = new Receiver(), renewed = new Receiver();
+            m_Broker.Server.EnterChatRoom(old, "alpha");
+            IChatRoom room = m_Broker.Server.EnterChatRoom(renewed, "alpha");
+
+            room.SendEventToClient(5);
+
+            Assert.Empty(old.Events);
+            Assert.Equal(new object[] { 5 }, renewed.Events.ToArray());
+        }
+
+        [Fact]
+        public void FailingSubscriberIsDroppedAndObjectFailureLogged()
+        {
+            Receiver faulty = new Receiver { Fails = true };
+            IChatRoom room = m_Broker.Server.EnterChatRoom(faulty, "faulty");
+
+            room.SendEventToClient(5);
+            room.SendEventToClient(5);
+            Assert.Equal(new object[] { 5 }, faulty.Events.ToArray());
+
+            room = m_Broker.Server.EnterChatRoom(faulty, "faulty");
+            room.SendEventToClient("report");
+            for (int tries = 0; tries < 50 && !m_Broker.Errors.Contains("SendEventToClient failed: receiver fails"); tries++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.Contains("SendEventToClient failed: receiver fails", m_Broker.Errors);
+        }
     }
 }
