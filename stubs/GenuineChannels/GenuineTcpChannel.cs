@@ -32,7 +32,7 @@ namespace Belikov.GenuineChannels.GenuineTcp
 
         public Hashtable IParameterProvider { get; } = new Hashtable();
 
-        public string OwnAddress
+        internal string OwnAddress
         {
             get
             {
