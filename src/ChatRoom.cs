@@ -62,31 +62,31 @@ namespace EVVETIA.GEN.GCPublisherSubscriberManager
 
             _dispatcher.Add((MarshalByRefObject)iMessageReceiver);
 
-            bool isNewClient = true;
-            for (int i = 0; i < ALNickName.Count; i++)
-            {
-                if (ALNickName[i].ToString() == nickname)
-                {
-                    isNewClient = false;
-                    ALReceiverURI[i] = iMessageReceiverAddr;
-
-                    string key = RemotingServices.GetObjectUri((MarshalByRefObject)iMessageReceiverx).ToString();
-                    ALStrKey[i] = key;
-                    break;
-                }
-            }
-
-            if (isNewClient)
-            {
-                ALNickName.Add(nickname);
-                ALReceiverURI.Add(iMessageReceiverAddr);
-
-                string newKey = RemotingServices.GetObjectUri((MarshalByRefObject)iMessageReceiverx).ToString();
-                ALStrKey.Add(newKey);
-            }
-
             lock (_clients)
             {
+                bool isNewClient = true;
+                for (int i = 0; i < ALNickName.Count; i++)
+                {
+                    if (ALNickName[i].ToString() == nickname)
+                    {
+                        isNewClient = false;
+                        ALReceiverURI[i] = iMessageReceiverAddr;
+
+                        string key = RemotingServices.GetObjectUri((MarshalByRefObject)iMessageReceiverx).ToString();
+                        ALStrKey[i] = key;
+                        break;
+                    }
+                }
+
+                if (isNewClient)
+                {
+                    ALNickName.Add(nickname);
+                    ALReceiverURI.Add(iMessageReceiverAddr);
+
+                    string newKey = RemotingServices.GetObjectUri((MarshalByRefObject)iMessageReceiverx).ToString();
+                    ALStrKey.Add(newKey);
+                }
+
                 _clients[RemotingServices.GetObjectUri((MarshalByRefObject)iMessageReceiverx)] = iMessageReceiverx;
             }
         }
@@ -101,19 +101,20 @@ namespace EVVETIA.GEN.GCPublisherSubscriberManager
 
             _dispatcher.Remove((MarshalByRefObject)iMessageReceiver);
 
-            for (int i = 0; i < ALNickName.Count; i++)
+            lock (_clients)
             {
-                if (ALNickName[i].ToString() == nickname)
+                for (int i = 0; i < ALNickName.Count; i++)
                 {
-                    string remover = ALReceiverURI[i].ToString();
-                    ALReceiverURI.Remove(remover);
-
-                    string removerkey = ALStrKey[i].ToString();
-                    ALStrKey.Remove(removerkey);
-
-                    ALNickName.Remove(nickname);
-                    break;
+                    if (ALNickName[i].ToString() == nickname)
+                    {
+                        ALReceiverURI.RemoveAt(i);
+                        ALStrKey.RemoveAt(i);
+                        ALNickName.RemoveAt(i);
+                        break;
+                    }
                 }
+
+                _clients.Remove(RemotingServices.GetObjectUri((MarshalByRefObject)iMessageReceiverx));
             }
         }
 
@@ -136,47 +137,45 @@ namespace EVVETIA.GEN.GCPublisherSubscriberManager
         {
             try
             {
-                for (int i = 0; i < ALNickName.Count; i++)
+                lock (_clients)
                 {
-
-                    string clients = ALStrKey[i].ToString();
-
-                    foreach (DictionaryEntry de in _clients)
+                    for (int i = 0; i < ALNickName.Count; i++)
                     {
 
+                        string clients = ALStrKey[i].ToString();
 
-
-                        string cl = de.Key.ToString();
-                        if (cl == clients)
+                        foreach (DictionaryEntry de in _clients)
                         {
-                            IMessageReceiver clientMessageReceiver = (IMessageReceiver)de.Value;
-                            try
+
+
+
+                            string cl = de.Key.ToString();
+                            if (cl == clients)
                             {
-                                clientMessageReceiver.FireEventToClient(EventID);
-                                break;
-                            }
-                            catch (Exception ex)
-                            {
-                                string remover = ALReceiverURI[i].ToString();
-                                ALReceiverURI.Remove(remover);
+                                IMessageReceiver clientMessageReceiver = (IMessageReceiver)de.Value;
+                                try
+                                {
+                                    clientMessageReceiver.FireEventToClient(EventID);
+                                    break;
+                                }
+                                catch (Exception ex)
+                                {
+                                    ALReceiverURI.RemoveAt(i);
+                                    ALStrKey.RemoveAt(i);
+                                    ALNickName.RemoveAt(i);
+                                    i--;
 
-                                string removerkey = ALStrKey[i].ToString();
-                                ALStrKey.Remove(removerkey);
-
-                                string nick = ALNickName[i].ToString();
-                                ALNickName.Remove(nick);
-
-                                throw ex;
+                                    m_EventLog.LogError("SendEventToClient failed: ", ex);
+                                }
                             }
                         }
-                    }
 
+                    }
                 }
             }
             catch (Exception e)
             {
-                string er = e.Message;
-                
+                m_EventLog.LogError("SendEventToClient failed: ", e);
             }
         }
 
@@ -187,32 +186,35 @@ namespace EVVETIA.GEN.GCPublisherSubscriberManager
         {
             try
             {
-                for (int i = 0; i < ALNickName.Count; i++)
+                lock (_clients)
                 {
-                    if (ALNickName[i].ToString().ToUpper() != ClientComputerName.ToUpper())
+                    for (int i = 0; i < ALNickName.Count; i++)
                     {
-                        continue;
-                    }
-                    string clients = ALStrKey[i].ToString();
-
-                    foreach (DictionaryEntry de in _clients)
-                    {
-                        string cl = de.Key.ToString();
-                        if (cl == clients)
+                        if (ALNickName[i].ToString().ToUpper() != ClientComputerName.ToUpper())
                         {
-                            IMessageReceiver clientMessageReceiver = (IMessageReceiver)de.Value;
-
-
-                            clientMessageReceiver.FireEventToClient(EventID);
-                            break;
+                            continue;
                         }
+                        string clients = ALStrKey[i].ToString();
+
+                        foreach (DictionaryEntry de in _clients)
+                        {
+                            string cl = de.Key.ToString();
+                            if (cl == clients)
+                            {
+                                IMessageReceiver clientMessageReceiver = (IMessageReceiver)de.Value;
+
+
+                                clientMessageReceiver.FireEventToClient(EventID);
+                                break;
+                            }
                         
+                        }
                     }
                 }
             }
             catch (Exception e)
             {
-                string eeks =  e.Message;
+                m_EventLog.LogError("SendEventToClient failed: ", e);
             }
         }
         #endregion
@@ -222,34 +224,33 @@ namespace EVVETIA.GEN.GCPublisherSubscriberManager
             
             try
             {
-                for (int i = 0; i < ALNickName.Count; i++)
+                lock (_clients)
                 {
-
-                    string clients = ALStrKey[i].ToString();
-
-                    foreach (DictionaryEntry de in _clients)
+                    for (int i = 0; i < ALNickName.Count; i++)
                     {
-                        string cl = de.Key.ToString();
-                        if (cl == clients)
+
+                        string clients = ALStrKey[i].ToString();
+
+                        foreach (DictionaryEntry de in _clients)
                         {
-                            IMessageReceiver clientMessageReceiver = (IMessageReceiver)de.Value;
-                            try
+                            string cl = de.Key.ToString();
+                            if (cl == clients)
                             {
-                                clientMessageReceiver.FireEventToClient(obj);
-                                break;
-                            }
-                            catch (Exception ex)
-                            {
-                                string remover = ALReceiverURI[i].ToString();
-                                ALReceiverURI.Remove(remover);
+                                IMessageReceiver clientMessageReceiver = (IMessageReceiver)de.Value;
+                                try
+                                {
+                                    clientMessageReceiver.FireEventToClient(obj);
+                                    break;
+                                }
+                                catch (Exception ex)
+                                {
+                                    ALReceiverURI.RemoveAt(i);
+                                    ALStrKey.RemoveAt(i);
+                                    ALNickName.RemoveAt(i);
+                                    i--;
 
-                                string removerkey = ALStrKey[i].ToString();
-                                ALStrKey.Remove(removerkey);
-
-                                string nick = ALNickName[i].ToString();
-                                ALNickName.Remove(nick);
-
-                                throw ex;
+                                    m_EventLog.LogError("SendEventToClient failed: ", ex);
+                                }
                             }
                         }
                     }

@@ -29,7 +29,7 @@ namespace EVVETIA.GEN.GCPublisherSubscriberManager.Tests
             Events.Add(obj);
             if (Fails)
             {
-                throw new InvalidOperationException("receiver fails");
+                throw new InvalidOperationException("receiver fails on " + obj);
             }
             return true;
         }
@@ -193,20 +193,22 @@ namespace EVVETIA.GEN.GCPublisherSubscriberManager.Tests
         [Fact]
         public void FailingSubscriberIsDroppedAndObjectFailureLogged()
         {
-            Receiver faulty = new Receiver { Fails = true };
+            Receiver faulty = new Receiver { Fails = true }, after = new Receiver();
             IChatRoom room = m_Broker.Server.EnterChatRoom(faulty, "faulty");
+            m_Broker.Server.EnterChatRoom(after, "after");
 
             room.SendEventToClient(5);
             room.SendEventToClient(5);
             Assert.Equal(new object[] { 5 }, faulty.Events.ToArray());
+            Assert.Equal(new object[] { 5, 5 }, after.Events.ToArray());
 
             room = m_Broker.Server.EnterChatRoom(faulty, "faulty");
             room.SendEventToClient("report");
-            for (int tries = 0; tries < 50 && !m_Broker.Errors.Contains("SendEventToClient failed: receiver fails"); tries++)
+            for (int tries = 0; tries < 50 && !m_Broker.Errors.Contains("SendEventToClient failed: receiver fails on report"); tries++)
             {
                 Thread.Sleep(100);
             }
-            Assert.Contains("SendEventToClient failed: receiver fails", m_Broker.Errors);
+            Assert.Contains("SendEventToClient failed: receiver fails on report", m_Broker.Errors);
         }
     }
 }
