@@ -39,9 +39,7 @@ namespace EVVETIA.GEN.GCPublisherSubscriberManager
 
         public ChatRoom()
         {
-            _dispatcher.BroadcastCallFinishedHandler =
-                (BroadcastCallFinishedHandler)
-               Delegate.Combine(_dispatcher.BroadcastCallFinishedHandler, new BroadcastCallFinishedHandler(BroadcastCallFinishedHandler));
+            _dispatcher.BroadcastCallFinishedHandler += new BroadcastCallFinishedHandler(BroadcastCallFinishedHandler);
             _dispatcher.CallIsAsync = true;
 
             m_EventLog = new LogMessages("Chat Room");
