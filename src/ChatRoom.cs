@@ -49,7 +49,7 @@ namespace EVVETIA.GEN.GCPublisherSubscriberManager
         {
         }
 
-        public void AttachClient(IMessageReceiver iMessageReceiverx, string nickname)
+        public void AttachClient(IMessageReceiver clientMessageReceiver, string nickname)
         {
             GenuineUtility.CurrentSession["Nickname"] = nickname;
             string iMessageReceiverAddr = GenuineUtility.FetchCurrentRemoteUri() + "/MessageReceiver.rem";
@@ -70,8 +70,7 @@ namespace EVVETIA.GEN.GCPublisherSubscriberManager
                         isNewClient = false;
                         ALReceiverURI[i] = iMessageReceiverAddr;
 
-                        string key = RemotingServices.GetObjectUri((MarshalByRefObject)iMessageReceiverx).ToString();
-                        ALStrKey[i] = key;
+                        ALStrKey[i] = RemotingServices.GetObjectUri((MarshalByRefObject)clientMessageReceiver);
                         break;
                     }
                 }
@@ -80,16 +79,14 @@ namespace EVVETIA.GEN.GCPublisherSubscriberManager
                 {
                     ALNickName.Add(nickname);
                     ALReceiverURI.Add(iMessageReceiverAddr);
-
-                    string newKey = RemotingServices.GetObjectUri((MarshalByRefObject)iMessageReceiverx).ToString();
-                    ALStrKey.Add(newKey);
+                    ALStrKey.Add(RemotingServices.GetObjectUri((MarshalByRefObject)clientMessageReceiver));
                 }
 
-                _clients[RemotingServices.GetObjectUri((MarshalByRefObject)iMessageReceiverx)] = iMessageReceiverx;
+                _clients[RemotingServices.GetObjectUri((MarshalByRefObject)clientMessageReceiver)] = clientMessageReceiver;
             }
         }
 
-        public void DetachClient(IMessageReceiver iMessageReceiverx, string nickname)
+        public void DetachClient(IMessageReceiver clientMessageReceiver, string nickname)
         {
             string iMessageReceiverAddr = GenuineUtility.FetchCurrentRemoteUri() + "/MessageReceiver.rem";
 
@@ -112,7 +109,7 @@ namespace EVVETIA.GEN.GCPublisherSubscriberManager
                     }
                 }
 
-                _clients.Remove(RemotingServices.GetObjectUri((MarshalByRefObject)iMessageReceiverx));
+                _clients.Remove(RemotingServices.GetObjectUri((MarshalByRefObject)clientMessageReceiver));
             }
         }
 
