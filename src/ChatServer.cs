@@ -128,7 +128,7 @@ namespace EVVETIA.GEN.GCPublisherSubscriberManager
 
             if (lease.CurrentState == LeaseState.Initial)
             {
-                lease.InitialLeaseTime = TimeSpan.FromMinutes(0); 
+                lease.InitialLeaseTime = TimeSpan.Zero;
             }
             return lease;
         }
